@@ -1,0 +1,108 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace RALNONO.Ge.Deployment.Patch.InstallShield.Tests
+{
+    /// <summary>
+    /// Runs the built exe under mono from a package folder, as a user does, and presses OK on its message boxes.
+    /// </summary>
+    public class ProgramTests : IDisposable
+    {
+        private static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+
+        private readonly string work = Directory.CreateTempSubdirectory().FullName;
+
+        private string Package => Path.Combine(work, "package");
+
+        private string Uninstall => Path.Combine(work, "reg/LocalMachine/software/microsoft/windows/currentversion/uninstall");
+
+        public void Dispose()
+        {
+            Directory.Delete(work, true);
+        }
+
+        [Theory]
+        [InlineData(null, null)]
+        public void Refuses_a_package_that_does_not_fit(string product, string version)
+        {
+            MakePackage(product, version);
+            var registry = RegistryText();
+
+            var result = Run();
+
+            Assert.True(result.ShownMessage);
+            Assert.Equal(0, result.ExitCode);
+            Assert.Equal(string.Empty, result.Output);
+            Assert.Equal(registry, RegistryText());
+            Assert.Equal(string.Empty, string.Concat(Directory.GetFiles(Path.Combine(Package, "logs")).Select(File.ReadAllText)));
+        }
+
+        /// <summary>
+        /// Lays out a package: the exe, and unless product is null x64/Setup.ini, the Setup.exe stand-in and the product files.
+        /// </summary>
+        private void MakePackage(string product, string version)
+        {
+            Directory.CreateDirectory(Path.Combine(Package, "x64", "Product"));
+            File.Copy(Path.Combine(Root, "src/InstallShieldPatch/bin/Debug/net48/InstallShieldPatch.exe"), Path.Combine(Package, "InstallShieldPatch.exe"));
+            if (product != null)
+            {
+                File.WriteAllText(Path.Combine(Package, "x64", "Setup.ini"), $"[Startup]\nProduct={product}\nProductVersion={version}\n");
+                File.Copy(Path.Combine(Root, "stubs", "Setup.exe"), Path.Combine(Package, "x64", "Setup.exe"));
+                File.WriteAllText(Path.Combine(Package, "x64", "Product", "PatternMagicII.exe"), string.Empty);
+            }
+        }
+
+        private string RegistryText()
+        {
+            return Directory.Exists(Uninstall) ? string.Join("\n", Directory.GetFiles(Uninstall, "values.xml", SearchOption.AllDirectories).Order().Select(file => file + File.ReadAllText(file))) : string.Empty;
+        }
+
+        private (int ExitCode, string Output, bool ShownMessage) Run(string lang = "C.UTF-8")
+        {
+            var info = new ProcessStartInfo("mono", Path.Combine(Package, "InstallShieldPatch.exe")) { RedirectStandardOutput = true };
+            info.Environment["PATH"] = Path.Combine(Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
+            info.Environment["MONO_IOMAP"] = "all";
+            info.Environment["MONO_REGISTRY_PATH"] = Path.Combine(work, "reg");
+            info.Environment["XDG_DATA_HOME"] = Path.Combine(work, "data");
+            info.Environment["LANG"] = lang;
+
+            using (var process = Process.Start(info))
+            {
+                var output = process.StandardOutput.ReadToEndAsync();
+                var shownMessage = false;
+                var deadline = DateTime.Now.AddMinutes(1);
+                while (!process.WaitForExit(500))
+                {
+                    if (DateTime.Now > deadline)
+                    {
+                        process.Kill(true);
+                        Assert.Fail("The program did not exit.");
+                    }
+
+                    var id = Xdotool("search", "--onlyvisible", "--name", "^InstallShield Patch$").Split('\n')[0];
+                    if (id != string.Empty)
+                    {
+                        Xdotool("windowfocus", "--sync", id, "key", "Return");
+                        shownMessage = true;
+                    }
+                }
+
+                return (process.ExitCode, output.Result, shownMessage);
+            }
+        }
+
+        private static string Xdotool(params string[] args)
+        {
+            var info = new ProcessStartInfo("xdotool", args) { RedirectStandardOutput = true };
+            using (var process = Process.Start(info))
+            {
+                var output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
+        }
+    }
+}
