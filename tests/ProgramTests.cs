@@ -40,6 +40,28 @@ namespace RALNONO.Ge.Deployment.Patch.InstallShield.Tests
             Assert.Equal(string.Empty, string.Concat(Directory.GetFiles(Path.Combine(Package, "logs")).Select(File.ReadAllText)));
         }
 
+        [Theory]
+        [InlineData("software/microsoft", "C.UTF-8", "/L1033")]
+        public void Patches_the_installed_older_version_and_starts_it(string key, string lang, string languageOption)
+        {
+            MakePackage("PatternMagic II", "2.1.0");
+            Register("{12345678-0000-0000-0000-000000000201}", "PatternMagic II", "2.0.1", key);
+            var data = Path.Combine(work, "data", "Toray Advanced Computer Solution, Inc");
+            Directory.CreateDirectory(Path.Combine(data, "2.0.1", "sub"));
+            File.WriteAllText(Path.Combine(data, "2.0.1", "sub", "user.dat"), "user data");
+
+            var result = Run(lang);
+
+            Assert.False(result.ShownMessage);
+            Assert.Equal(0, result.ExitCode);
+            Assert.False(Directory.Exists(Path.Combine(work, "reg/LocalMachine", key, "windows/currentversion/uninstall/{12345678-0000-0000-0000-000000000201}")));
+            Assert.Contains(">2.1.0<", RegistryText());
+            Assert.Equal("user data", File.ReadAllText(Path.Combine(data, "2.1.0", "sub", "user.dat")));
+            Assert.Contains("msiexec.exe: removed {12345678-0000-0000-0000-000000000201} (/X{12345678-0000-0000-0000-000000000201} /qn)", result.Output);
+            Assert.Contains($"({languageOption} /v /qr)", result.Output);
+            Assert.Contains("EXPLORER.EXE: opened " + Path.Combine(Package, "x64", "Product", "PatternMagicII.exe"), result.Output);
+        }
+
         /// <summary>
         /// Lays out a package: the exe, and unless product is null x64/Setup.ini, the Setup.exe stand-in and the product files.
         /// </summary>
@@ -53,6 +75,13 @@ namespace RALNONO.Ge.Deployment.Patch.InstallShield.Tests
                 File.Copy(Path.Combine(Root, "stubs", "Setup.exe"), Path.Combine(Package, "x64", "Setup.exe"));
                 File.WriteAllText(Path.Combine(Package, "x64", "Product", "PatternMagicII.exe"), string.Empty);
             }
+        }
+
+        private void Register(string code, string product, string version, string key = "software/microsoft")
+        {
+            var dir = Path.Combine(work, "reg/LocalMachine", key, "windows/currentversion/uninstall", code);
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "values.xml"), $"<values><value name=\"DisplayName\" type=\"string\">{product}</value><value name=\"DisplayVersion\" type=\"string\">{version}</value></values>");
         }
 
         private string RegistryText()

@@ -101,7 +101,7 @@ namespace RALNONO.Ge.Deployment.Patch.InstallShield
                     }
 
                     Uninstall(productName);
-                    Install(productName, supoortsProducts[productName]);
+                    Startup(Install(productName, supoortsProducts[productName]));
                 }
                 catch (Exception ex)
                 {
