@@ -25,10 +25,19 @@ namespace RALNONO.Ge.Deployment.Patch.InstallShield.Tests
         }
 
         [Theory]
-        [InlineData(null, null)]
-        public void Refuses_a_package_that_does_not_fit(string product, string version)
+        [InlineData(null, null, null)]
+        [InlineData("Other Product", "2.1.0", "2.0.1")]
+        [InlineData("PatternMagic II", "2.1.0", null)]
+        [InlineData("PatternMagic II", "2.1.0", "1.5.0")]
+        [InlineData("PatternMagic II", "2.1.0", "2.1.0")]
+        public void Refuses_a_package_that_does_not_fit(string product, string version, string installedVersion)
         {
             MakePackage(product, version);
+            if (installedVersion != null)
+            {
+                Register("{12345678-0000-0000-0000-000000000001}", product, installedVersion);
+            }
+
             var registry = RegistryText();
 
             var result = Run();
@@ -42,6 +51,8 @@ namespace RALNONO.Ge.Deployment.Patch.InstallShield.Tests
 
         [Theory]
         [InlineData("software/microsoft", "C.UTF-8", "/L1033")]
+        [InlineData("software/wow6432node/microsoft", "C.UTF-8", "/L1033")]
+        [InlineData("software/microsoft", "ja_JP.UTF-8", "/L1041")]
         public void Patches_the_installed_older_version_and_starts_it(string key, string lang, string languageOption)
         {
             MakePackage("PatternMagic II", "2.1.0");
@@ -60,6 +71,28 @@ namespace RALNONO.Ge.Deployment.Patch.InstallShield.Tests
             Assert.Contains("msiexec.exe: removed {12345678-0000-0000-0000-000000000201} (/X{12345678-0000-0000-0000-000000000201} /qn)", result.Output);
             Assert.Contains($"({languageOption} /v /qr)", result.Output);
             Assert.Contains("EXPLORER.EXE: opened " + Path.Combine(Package, "x64", "Product", "PatternMagicII.exe"), result.Output);
+        }
+
+        [Fact]
+        public void Logs_a_failed_setup_and_keeps_the_newest_100_logs()
+        {
+            MakePackage("PatternMagic II", "2.1.0");
+            Register("{12345678-0000-0000-0000-000000000201}", "PatternMagic II", "2.0.1");
+            File.WriteAllText(Path.Combine(Package, "x64", "Setup.exe"), "#!/bin/sh\nexit 3\n");
+            var logs = Directory.CreateDirectory(Path.Combine(Package, "logs")).FullName;
+            for (var i = 0; i < 103; i++)
+            {
+                File.WriteAllText(Path.Combine(logs, $"20200101000{i:000}.log"), string.Empty);
+            }
+
+            var result = Run();
+
+            Assert.True(result.ShownMessage);
+            Assert.Equal(0, result.ExitCode);
+            Assert.False(File.Exists(Path.Combine(logs, "20200101000002.log")));
+            Assert.True(File.Exists(Path.Combine(logs, "20200101000003.log")));
+            Assert.Equal(101, Directory.GetFiles(logs, "*.log").Length);
+            Assert.Contains("An error occurred while installing PatternMagic II. (Exit code: 3)", string.Concat(Directory.GetFiles(logs).Select(File.ReadAllText)));
         }
 
         /// <summary>
