@@ -105,7 +105,7 @@ namespace RALNONO.Ge.Deployment.Patch.InstallShield
                 }
                 catch (Exception ex)
                 {
-                    WiteLog(string.Empty, ex);
+                    WriteLog(string.Empty, ex);
                     MessageBox.Show(waittingForm, ex.Message, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
             }
@@ -137,7 +137,7 @@ namespace RALNONO.Ge.Deployment.Patch.InstallShield
                 }
                 catch (Exception ex)
                 {
-                    WiteLog(ex.Message, ex);
+                    WriteLog(ex.Message, ex);
                 }
             }
         }
@@ -262,7 +262,7 @@ namespace RALNONO.Ge.Deployment.Patch.InstallShield
         private static void Application_ThreadException(object sender, ThreadExceptionEventArgs e)
         {
             var errorMessage = "ThreadException";
-            WiteLog(errorMessage, e.Exception);
+            WriteLog(errorMessage, e.Exception);
             errorMessage += Environment.NewLine + e.Exception.Message;
             MessageBox.Show(errorMessage, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
@@ -273,7 +273,7 @@ namespace RALNONO.Ge.Deployment.Patch.InstallShield
 
             if (e.ExceptionObject == null)
             {
-                WiteLog(errorMessage);
+                WriteLog(errorMessage);
             }
             else
             {
@@ -281,11 +281,11 @@ namespace RALNONO.Ge.Deployment.Patch.InstallShield
                 if (exception == null)
                 {
                     var exceptionMessage = e.ExceptionObject.ToString();
-                    WiteLog(errorMessage + Environment.NewLine + exceptionMessage);
+                    WriteLog(errorMessage + Environment.NewLine + exceptionMessage);
                 }
                 else
                 {
-                    WiteLog(errorMessage, exception);
+                    WriteLog(errorMessage, exception);
                     errorMessage += Environment.NewLine + exception.Message;
                 }
             }
@@ -293,7 +293,7 @@ namespace RALNONO.Ge.Deployment.Patch.InstallShield
             MessageBox.Show(errorMessage, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
 
-        public static void WiteLog(string message, Exception exception = null)
+        public static void WriteLog(string message, Exception exception = null)
         {
             try
             {
@@ -311,7 +311,7 @@ namespace RALNONO.Ge.Deployment.Patch.InstallShield
             }
         }
 
-        public static void WiteLog(Exception exception)
+        public static void WriteLog(Exception exception)
         {
             try
             {
