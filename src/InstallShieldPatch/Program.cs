@@ -38,10 +38,10 @@ namespace RALNONO.Ge.Deployment.Patch.InstallShield
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            var supoortsProducts = new Dictionary<string, string>();
-            supoortsProducts.Add("PatternMagic II", "PatternMagicII.exe");
-            supoortsProducts.Add("MarkerMagic II", @"Dll\MarkerMagicII.exe");
-            supoortsProducts.Add("CREACOMPO II Torso", "CREACOMPOIITorso.exe");
+            var supportedProducts = new Dictionary<string, string>();
+            supportedProducts.Add("PatternMagic II", "PatternMagicII.exe");
+            supportedProducts.Add("MarkerMagic II", @"Dll\MarkerMagicII.exe");
+            supportedProducts.Add("CREACOMPO II Torso", "CREACOMPOIITorso.exe");
 
             var productName = string.Empty;
             var waittingForm = new WaittingForm();
@@ -60,7 +60,7 @@ namespace RALNONO.Ge.Deployment.Patch.InstallShield
 
                     var currentVersion = GetInstalledVersion(productName);
 
-                    if (string.IsNullOrEmpty(productName) || version == null || !supoortsProducts.ContainsKey(productName))
+                    if (string.IsNullOrEmpty(productName) || version == null || !supportedProducts.ContainsKey(productName))
                     {
                         MessageBox.Show(waittingForm, Resources.InstallerInfoNotFound, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                         return;
@@ -101,7 +101,7 @@ namespace RALNONO.Ge.Deployment.Patch.InstallShield
                     }
 
                     Uninstall(productName);
-                    Startup(Install(productName, supoortsProducts[productName]));
+                    Startup(Install(productName, supportedProducts[productName]));
                 }
                 catch (Exception ex)
                 {
@@ -250,9 +250,9 @@ namespace RALNONO.Ge.Deployment.Patch.InstallShield
                 }
 
                 var logFile = Path.Combine(logDir, DateTime.Now.ToString(@"yyyyMMddHHmmss") + ".log");
-                var listner = new TextWriterTraceListener(logFile);
+                var listener = new TextWriterTraceListener(logFile);
                 Trace.AutoFlush = true;
-                Trace.Listeners.Insert(0, listner);
+                Trace.Listeners.Insert(0, listener);
             }
             catch
             {
