@@ -371,32 +371,32 @@ namespace RALNONO.Ge.Deployment.Patch.InstallShield
 
             using (var baseKey = Registry.LocalMachine)
             {
-                using (var subKey1 = baseKey.OpenSubKey(UninstallKeyPath))
-                using (var subKey2 = baseKey.OpenSubKey(Wow64UninstallKeyPath))
+                using (var uninstallKey = baseKey.OpenSubKey(UninstallKeyPath))
+                using (var wow64UninstallKey = baseKey.OpenSubKey(Wow64UninstallKeyPath))
                 {
-                    if (subKey1 != null)
+                    if (uninstallKey != null)
                     {
-                        foreach (var subKeyName in subKey1.GetSubKeyNames())
+                        foreach (var subKeyName in uninstallKey.GetSubKeyNames())
                         {
-                            using (var wowKey = subKey1.OpenSubKey(subKeyName))
+                            using (var productKey = uninstallKey.OpenSubKey(subKeyName))
                             {
-                                if (((wowKey.GetValue("DisplayName") ?? string.Empty).ToString() == displayName))
+                                if ((productKey.GetValue("DisplayName") ?? string.Empty).ToString() == displayName)
                                 {
-                                    return new Version((wowKey.GetValue("DisplayVersion") ?? string.Empty).ToString());
+                                    return new Version((productKey.GetValue("DisplayVersion") ?? string.Empty).ToString());
                                 }
                             }
                         }
                     }
 
-                    if (subKey2 != null)
+                    if (wow64UninstallKey != null)
                     {
-                        foreach (var subKeyName in subKey2.GetSubKeyNames())
+                        foreach (var subKeyName in wow64UninstallKey.GetSubKeyNames())
                         {
-                            using (var wowKey = subKey2.OpenSubKey(subKeyName))
+                            using (var productKey = wow64UninstallKey.OpenSubKey(subKeyName))
                             {
-                                if (((wowKey.GetValue("DisplayName") ?? string.Empty).ToString() == displayName))
+                                if ((productKey.GetValue("DisplayName") ?? string.Empty).ToString() == displayName)
                                 {
-                                    return new Version((wowKey.GetValue("DisplayVersion") ?? string.Empty).ToString());
+                                    return new Version((productKey.GetValue("DisplayVersion") ?? string.Empty).ToString());
                                 }
                             }
                         }
@@ -416,32 +416,32 @@ namespace RALNONO.Ge.Deployment.Patch.InstallShield
 
             using (var baseKey = Registry.LocalMachine)
             {
-                using (var subKey1 = baseKey.OpenSubKey(UninstallKeyPath))
-                using (var subKey2 = baseKey.OpenSubKey(Wow64UninstallKeyPath))
+                using (var uninstallKey = baseKey.OpenSubKey(UninstallKeyPath))
+                using (var wow64UninstallKey = baseKey.OpenSubKey(Wow64UninstallKeyPath))
                 {
-                    if (subKey1 != null)
+                    if (uninstallKey != null)
                     {
-                        foreach (var subKeyName in subKey1.GetSubKeyNames())
+                        foreach (var subKeyName in uninstallKey.GetSubKeyNames())
                         {
-                            using (var wowKey = subKey1.OpenSubKey(subKeyName))
+                            using (var productKey = uninstallKey.OpenSubKey(subKeyName))
                             {
-                                if (((wowKey.GetValue("DisplayName") ?? string.Empty).ToString() == displayName))
+                                if ((productKey.GetValue("DisplayName") ?? string.Empty).ToString() == displayName)
                                 {
-                                    return (wowKey.GetValue("InstallLocation") ?? string.Empty).ToString();
+                                    return (productKey.GetValue("InstallLocation") ?? string.Empty).ToString();
                                 }
                             }
                         }
                     }
 
-                    if (subKey2 != null)
+                    if (wow64UninstallKey != null)
                     {
-                        foreach (var subKeyName in subKey2.GetSubKeyNames())
+                        foreach (var subKeyName in wow64UninstallKey.GetSubKeyNames())
                         {
-                            using (var wowKey = subKey2.OpenSubKey(subKeyName))
+                            using (var productKey = wow64UninstallKey.OpenSubKey(subKeyName))
                             {
-                                if (((wowKey.GetValue("DisplayName") ?? string.Empty).ToString() == displayName))
+                                if ((productKey.GetValue("DisplayName") ?? string.Empty).ToString() == displayName)
                                 {
-                                    return (wowKey.GetValue("InstallLocation") ?? string.Empty).ToString();
+                                    return (productKey.GetValue("InstallLocation") ?? string.Empty).ToString();
                                 }
                             }
                         }
