@@ -80,7 +80,7 @@ namespace RALNONO.Ge.Deployment.Patch.InstallShield
 
                     if (currentVersion >= version)
                     {
-                        MessageBox.Show(waittingForm, Resources.AlreadyInstalledNewVerionMessage, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                        MessageBox.Show(waittingForm, Resources.AlreadyInstalledNewVersionMessage, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                         return;
                     }
 

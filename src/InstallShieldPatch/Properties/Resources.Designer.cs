@@ -58,9 +58,9 @@ namespace RALNONO.Ge.Deployment.Patch.InstallShield.Properties {
         /// <summary>
         ///   Looks up a localized string similar to The same or a newer version is already installed..
         /// </summary>
-        internal static string AlreadyInstalledNewVerionMessage {
+        internal static string AlreadyInstalledNewVersionMessage {
             get {
-                return ResourceManager.GetString("AlreadyInstalledNewVerionMessage", resourceCulture);
+                return ResourceManager.GetString("AlreadyInstalledNewVersionMessage", resourceCulture);
             }
         }
         
